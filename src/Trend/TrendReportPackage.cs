@@ -43,7 +43,7 @@ namespace Reporting.StandardReports.Trend
         {
             get
             {
-                return Helpers.Localization.Resources().TryGetValue("TrendReportPageTitle", "Trend Report");
+                return Localization.Resources().TryGetValue("TrendReportPageTitle", "Trend Report");
             }
         }
 
