@@ -52,16 +52,28 @@ namespace Reporting.StandardReports.Tests
             Assert.Equal(4.0, rows[0].Field<double>("DevicePeriodTotal"));
         }
 
-        [Fact]
-        public void DayBinsLoseTheirOffsetUnlessTwoShareALocalTime()
+        [Theory]
+        [InlineData("en-US")]
+        [InlineData("sv-SE")]
+        public void DayBinsLoseTheirOffsetUnlessTwoShareALocalTime(string cultureName)
         {
-            // The first two bins are the same instant written with two offsets.
-            var bins = new[] { Label(Day.AddHours(1), 1), Label(Day, 0), Label(Day.AddDays(1), 0) };
-            var data = Data(Grouping.Day, AggregationMethod.Avg, false, bins, Value(bins[2], 1));
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo(cultureName);
+            try
+            {
+                // The first two bins show the same clock time with two offsets, as the repeated
+                // hour does when clocks go back; sv-SE writes dates with dashes.
+                var bins = new[] { Label(Day, 1), Label(Day, 0), Label(Day.AddDays(1), 0) };
+                var data = Data(Grouping.Day, AggregationMethod.Avg, false, bins, Value(bins[2], 1));
 
-            var times = data.GetAllReportData().AsEnumerable().Select(r => r.Field<string>("Time"));
+                var times = data.GetAllReportData().AsEnumerable().Select(r => r.Field<string>("Time"));
 
-            Assert.Equal(new[] { "Start", bins[0], bins[1], Day.AddDays(1).ToString(CultureInfo.CurrentCulture) }, times);
+                Assert.Equal(new[] { "Start", bins[0], bins[1], Day.AddDays(1).ToString(CultureInfo.CurrentCulture) }, times);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

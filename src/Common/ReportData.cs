@@ -165,7 +165,7 @@ namespace Reporting.StandardReports.Common
                     // utc offset is removed. Only the bin with the dst offset
                     // will have a UTC offset specified.
                     timeBinsDisplayingUTCOffset =
-                        OrderedTimeBins.GroupBy(s => DateTimeOffset.Parse(s, CultureInfo.CurrentCulture).LocalDateTime)
+                        OrderedTimeBins.GroupBy(s => DateTimeOffset.Parse(s, CultureInfo.CurrentCulture).DateTime)
                             .Where(g => g.Count() > 1)
                             .SelectMany(g => g.ToList())
                             .ToList();
@@ -349,10 +349,10 @@ namespace Reporting.StandardReports.Common
             {
                 // timebin item does not have a utc offset...remove those which have because duplicate timebins
                 // with different utc offsets result in multiple time names overlapping into the same spot in the graph
-                Regex regex = new Regex(@"[\s]*[+-].*");
-                // Removes everything from the first '+' or '-' onward, along with any whitespace
-                // before it. This assumes the bin text contains no other '+' or '-' before the
-                // offset; for example "3/8/2020 1:00 AM -05:00" becomes "3/8/2020 1:00 AM".
+                Regex regex = new Regex(@"[\s]*[+-]\d{2}:\d{2}$");
+                // Removes the trailing UTC offset, along with any whitespace before it, and leaves
+                // dashes in the date alone; for example "3/8/2020 1:00 AM -05:00" becomes
+                // "3/8/2020 1:00 AM" and "2020-03-08 01:00:00 -05:00" becomes "2020-03-08 01:00:00".
                 newTimeBinName = regex.Replace(timebinIdentifier, string.Empty);
             }
 

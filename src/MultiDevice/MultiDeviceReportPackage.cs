@@ -185,7 +185,7 @@ namespace Reporting.StandardReports.MultiDevice
             ReportQueryParameters["CustomStartDate"] = config.Element(ns + "CustomStartDate") != null ? DateTime.Parse(config.Element(ns + "CustomStartDate").Value, CultureInfo.InvariantCulture) : new DateTime();
             ReportQueryParameters["CustomEndDate"] = config.Element(ns + "CustomEndDate") != null ? DateTime.Parse(config.Element(ns + "CustomEndDate").Value, CultureInfo.InvariantCulture) : new DateTime();
             // Restores the translated aggregation text, which is also what gets saved. The
-            // untranslated aggregation key is not restored here.
+            // untranslated aggregation key is not put in the dictionary; only the control gets it.
             ReportQueryParameters["TranslatedAggregation"] = config.Element(ns + "Aggregation") == null ? string.Empty : config.Element(ns + "Aggregation").Value;
 
             // Without the expected control, only the dictionary is restored.
@@ -199,10 +199,12 @@ namespace Reporting.StandardReports.MultiDevice
             deviceTopicControl.ReportTitleBlock.ReportTitle = ReportQueryParameters["title"].ToString();
             deviceTopicControl.DeviceTopicsBlock.SelectedDeviceNames = ReportQueryParameters["TranslatedDeviceNames"] as List<string>;
             deviceTopicControl.DeviceTopicsBlock.SelectedTopicNames = ReportQueryParameters["TranslatedTopicNames"] as List<string>;
-            deviceTopicControl.ViewingPeriodBlock.ViewingPeriodDateRangeFormula = ReportQueryParameters["ViewingPeriodFormula"].ToString();
+            deviceTopicControl.ViewingPeriodBlock.ViewingPeriod = ReportQueryParameters["ViewingPeriodFormula"].ToString();
             deviceTopicControl.ViewingPeriodBlock.StartDate = (DateTime)ReportQueryParameters["CustomStartDate"];
             deviceTopicControl.ViewingPeriodBlock.EndDate = (DateTime)ReportQueryParameters["CustomEndDate"];
-            deviceTopicControl.ViewingPeriodBlock.Aggregation = ReportQueryParameters["TranslatedAggregation"].ToString();
+            // The saved text is the one shown, so the item showing it gives the untranslated key.
+            var aggregationItem = deviceTopicControl.ViewingPeriodBlock.AggregationsDropDownList.Items.FindByText(ReportQueryParameters["TranslatedAggregation"].ToString());
+            deviceTopicControl.ViewingPeriodBlock.Aggregation = aggregationItem == null ? ReportQueryParameters["TranslatedAggregation"].ToString() : aggregationItem.Value;
         }
 
         /// <summary>

@@ -195,8 +195,8 @@ namespace Reporting.StandardReports.SingleDevice
             ReportQueryParameters["CustomStartDate"] = reportConfigurationElement.Element(ns + "CustomStartDate") != null ? DateTime.Parse(reportConfigurationElement.Element(ns + "CustomStartDate").Value, CultureInfo.InvariantCulture) : new DateTime();
             ReportQueryParameters["CustomEndDate"] = reportConfigurationElement.Element(ns + "CustomEndDate") != null ? DateTime.Parse(reportConfigurationElement.Element(ns + "CustomEndDate").Value, CultureInfo.InvariantCulture) : new DateTime();
 
-            // Restores the translated text into the control's Aggregation, which
-            // InitializeReportParameters later reads back as the raw grouping.
+            // Restores the translated text; the control's Aggregation gets the key of the item
+            // showing it, which InitializeReportParameters later reads back as the raw grouping.
             ReportQueryParameters["TranslatedAggregation"] = reportConfigurationElement.Element(ns + "Aggregation") == null ? string.Empty : reportConfigurationElement.Element(ns + "Aggregation").Value;
             var reportTemplateControl = this.ParameterEntryControl as SingleDeviceControl;
             if (reportTemplateControl == null)
@@ -210,10 +210,12 @@ namespace Reporting.StandardReports.SingleDevice
             reportTemplateControl.DeviceTopicsBlock.SelectedDeviceNames = ReportQueryParameters["TranslatedDeviceNames"] as List<string>;
             reportTemplateControl.DeviceTopicsBlock.SelectedTopicNames = ReportQueryParameters["TranslatedTopicNames"] as List<string>;
 
-            reportTemplateControl.ViewingPeriodBlock.ViewingPeriodDateRangeFormula = ReportQueryParameters["ViewingPeriodFormula"].ToString();
+            reportTemplateControl.ViewingPeriodBlock.ViewingPeriod = ReportQueryParameters["ViewingPeriodFormula"].ToString();
             reportTemplateControl.ViewingPeriodBlock.StartDate = (DateTime)ReportQueryParameters["CustomStartDate"];
             reportTemplateControl.ViewingPeriodBlock.EndDate = (DateTime)ReportQueryParameters["CustomEndDate"];
-            reportTemplateControl.ViewingPeriodBlock.Aggregation = ReportQueryParameters["TranslatedAggregation"].ToString();
+            // The saved text is the one shown, so the item showing it gives the untranslated key.
+            var aggregationItem = reportTemplateControl.ViewingPeriodBlock.AggregationsDropDownList.Items.FindByText(ReportQueryParameters["TranslatedAggregation"].ToString());
+            reportTemplateControl.ViewingPeriodBlock.Aggregation = aggregationItem == null ? ReportQueryParameters["TranslatedAggregation"].ToString() : aggregationItem.Value;
         }
 
         public override string CreateReportConfiguration()

@@ -230,7 +230,7 @@ namespace Reporting.StandardReports.Tabular
             singleDeviceControl.ReportTitleBlock.ReportTitle = this.ReportQueryParameters["title"].ToString();
             singleDeviceControl.DeviceTopicsBlock.SelectedDeviceNames = this.ReportQueryParameters["TranslatedDeviceNames"] as List<string>;
             singleDeviceControl.DeviceTopicsBlock.SelectedTopicNames = this.ReportQueryParameters["TranslatedTopicNames"] as List<string>;
-            singleDeviceControl.ViewingPeriodBlock.ViewingPeriodDateRangeFormula = this.ReportQueryParameters["ViewingPeriodFormula"].ToString();
+            singleDeviceControl.ViewingPeriodBlock.ViewingPeriod = this.ReportQueryParameters["ViewingPeriodFormula"].ToString();
             singleDeviceControl.ViewingPeriodBlock.StartDate = (DateTime)this.ReportQueryParameters["CustomStartDate"];
             singleDeviceControl.ViewingPeriodBlock.EndDate = (DateTime)this.ReportQueryParameters["CustomEndDate"];            
             // The aggregation is always reset to by-interval, since the configuration does not

@@ -268,7 +268,7 @@ namespace Reporting.StandardReports.Trend
             control.ReportTitleBlock.ReportTitle = ReportQueryParameters["title"].ToString();
             control.DeviceTopicsBlock.SelectedDeviceNames = ReportQueryParameters["TranslatedDeviceNames"] as List<string>;
             control.DeviceTopicsBlock.SelectedTopicNames = ReportQueryParameters["TranslatedTopicNames"] as List<string>;
-            control.ViewingPeriodBlock.ViewingPeriodDateRangeFormula = ReportQueryParameters["ViewingPeriodFormula"].ToString();
+            control.ViewingPeriodBlock.ViewingPeriod = ReportQueryParameters["ViewingPeriodFormula"].ToString();
             control.ViewingPeriodBlock.StartDate = (DateTime)ReportQueryParameters["CustomStartDate"];
             control.ViewingPeriodBlock.EndDate = (DateTime)ReportQueryParameters["CustomEndDate"];
             // Aggregation is fixed here because the control's picker is hidden.

@@ -120,14 +120,31 @@ namespace Reporting.Utilities.Controls
 
         public DropDownList AggregationsDropDownList { get; private set; }
 
+        /// <summary>
+        /// The selected period's value. Setting it selects the period with that value, and leaves
+        /// the selection alone otherwise.
+        /// </summary>
         public string ViewingPeriod
         {
-            get { return _periods.SelectedValue; }
+            get
+            {
+                return _periods.SelectedValue;
+            }
+
+            set
+            {
+                var period = _periods.Items.FindByValue(value ?? string.Empty);
+                if (period != null)
+                {
+                    _periods.ClearSelection();
+                    period.Selected = true;
+                }
+            }
         }
 
         /// <summary>
         /// What the providers read: the period and, for a custom one, its start and end
-        /// ("Custom|start|end", invariant sortable dates). Setting it selects that period.
+        /// ("Custom|start|end", invariant sortable dates).
         /// </summary>
         public string ViewingPeriodDateRangeFormula
         {
@@ -136,23 +153,6 @@ namespace Reporting.Utilities.Controls
                 return ViewingPeriod != CustomPeriod
                     ? ViewingPeriod
                     : string.Join("|", CustomPeriod, StartDate.ToString("s", CultureInfo.InvariantCulture), EndDate.ToString("s", CultureInfo.InvariantCulture));
-            }
-
-            set
-            {
-                var parts = (value ?? string.Empty).Split('|');
-                var period = _periods.Items.FindByValue(parts[0]);
-                if (period != null)
-                {
-                    _periods.ClearSelection();
-                    period.Selected = true;
-                }
-
-                if (parts.Length == 3)
-                {
-                    StartDate = DateTime.Parse(parts[1], CultureInfo.InvariantCulture);
-                    EndDate = DateTime.Parse(parts[2], CultureInfo.InvariantCulture);
-                }
             }
         }
 
@@ -169,8 +169,8 @@ namespace Reporting.Utilities.Controls
         }
 
         /// <summary>
-        /// The selected grouping's value. Setting it selects the item whose value or shown text
-        /// equals it, and leaves the selection alone otherwise.
+        /// The selected grouping's untranslated value. Setting it selects the item with that value,
+        /// and leaves the selection alone otherwise.
         /// </summary>
         public string Aggregation
         {
@@ -181,7 +181,7 @@ namespace Reporting.Utilities.Controls
 
             set
             {
-                var item = AggregationsDropDownList.Items.Cast<ListItem>().FirstOrDefault(i => i.Value == value || i.Text == value);
+                var item = AggregationsDropDownList.Items.FindByValue(value ?? string.Empty);
                 if (item != null)
                 {
                     AggregationsDropDownList.ClearSelection();
