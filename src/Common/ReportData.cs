@@ -21,7 +21,7 @@ namespace Reporting.StandardReports.Common
     public class ReportData
     {
         /// <summary>
-        /// Gets or sets Cummulative Topic (topics that need to be rolled up cummulatively not by the selected aggregation method
+        /// Gets or sets Cumulative Topic (topics that need to be rolled up cumulatively not by the selected aggregation method
         /// </summary>
         [SuppressMessage("Microsoft.Design", "CA1051:DoNotDeclareVisibleInstanceFields")]
         [DataMember]
@@ -94,9 +94,9 @@ namespace Reporting.StandardReports.Common
         /// </summary>
         /// <param name="series">Current time bin</param>
         /// <param name="aggregationMethod">Aggregation method</param>
-        /// <param name="isCummulative">true if a cummulative rollup is called for</param>
+        /// <param name="isCumulative">true if a cumulative rollup is called for</param>
         /// <returns>Associated value of the computed time bin</returns>
-        internal static double GetRollupData(LabeledValueSeries series, AggregationMethod aggregationMethod, bool isCummulative)
+        internal static double GetRollupData(LabeledValueSeries series, AggregationMethod aggregationMethod, bool isCumulative)
         {
             // avoid edge case
             if (!series.Values.Any())
@@ -119,7 +119,7 @@ namespace Reporting.StandardReports.Common
 
             // Cumulative topics are always summed, whatever aggregation method was chosen for
             // them.
-            if (isCummulative)
+            if (isCumulative)
             {
                 return values.Sum(x => x.Value);
             }
@@ -245,15 +245,15 @@ namespace Reporting.StandardReports.Common
                 if (Topics.ContainsKey(data.Key) && AggregationMethods.ContainsKey(data.Key))
                 {
                     // data.Key is topicId in this case
-                    foreach (KeyValuePair<string, LabeledValueSeries> test in data.Value)
+                    foreach (KeyValuePair<string, LabeledValueSeries> series in data.Value)
                     {
                         // Each inner key becomes its own set of rows, so a topic can appear once
                         // for each series type.
-                        string type = test.Key; // std or cumu
+                        string type = series.Key; // std or cumu
 
                         // The rollup goes into DevicePeriodTotal on the "Start" row.
                         // MultiDevicePeriodTotal is left as DBNull.
-                        double rollupData = GetRollupData(test.Value, AggregationMethods[data.Key], CumulativeTopics.Contains(data.Key));
+                        double rollupData = GetRollupData(series.Value, AggregationMethods[data.Key], CumulativeTopics.Contains(data.Key));
 
                         // add start - start of timeBin
                         valuesWithKey.Add(
@@ -287,33 +287,33 @@ namespace Reporting.StandardReports.Common
                         }
 
                         // add data
-                        foreach (LabeledValue x in test.Value.Values)
+                        foreach (LabeledValue sample in series.Value.Values)
                         {
                             // NaN becomes DBNull so the report shows a gap instead of NaN.
                             // Infinity is still written through as a number.
-                            object unit = DBNull.Value;
-                            if (!double.IsNaN(x.Value))
+                            object value = DBNull.Value;
+                            if (!double.IsNaN(sample.Value))
                             {
-                                unit = x.Value;
+                                value = sample.Value;
                             }
 
                             // first add data to the array
-                            if (valuesWithKey.ContainsKey(this.Device + this.Topics[data.Key] + type + x.Identifier))
+                            if (valuesWithKey.ContainsKey(this.Device + this.Topics[data.Key] + type + sample.Identifier))
                             {
                                 // Index 4 is the Value column. This fills the placeholder row for
                                 // a known bin.
-                                valuesWithKey[this.Device + this.Topics[data.Key] + type + x.Identifier][4] = unit;
+                                valuesWithKey[this.Device + this.Topics[data.Key] + type + sample.Identifier][4] = value;
                             }
                             else
                             {
                                 // A sample whose identifier is not among the ordered bins gets its
                                 // own row, added after all the placeholder rows.
-                                string newTimeBinName = this.RemoveOffsetStringIfNeeded(x.Identifier, timeBinsDisplayingUTCOffset.AsReadOnly());
+                                string newTimeBinName = this.RemoveOffsetStringIfNeeded(sample.Identifier, timeBinsDisplayingUTCOffset.AsReadOnly());
                                 valuesWithKey.Add(
-                                    this.Device + this.Topics[data.Key] + type + x.Identifier,
+                                    this.Device + this.Topics[data.Key] + type + sample.Identifier,
                                     new object[]
                                         {
-                                            this.Device, this.Topics[data.Key], type, newTimeBinName, unit,
+                                            this.Device, this.Topics[data.Key], type, newTimeBinName, value,
                                             this.Units[data.Key], this.PeriodGrouping.ToString(), DBNull.Value, DBNull.Value
                                         });
                             }
