@@ -72,13 +72,11 @@ namespace Reporting.StandardReports.Trend
         // Validation
         public override bool Validate(System.Collections.ObjectModel.Collection<string> errors)
         {
-            bool isValid = true;
-
             errors = errors ?? new System.Collections.ObjectModel.Collection<string>();
 
             // Single & evaluates every validator, so each one adds its messages instead of
             // stopping at the first failure.
-            return (isValid & ViewingPeriodBlock.Validate(errors)
+            return (ViewingPeriodBlock.Validate(errors)
                             & DeviceTopicsBlock.Validate(errors)
                             & ReportTitleBlock.Validate(errors));
         }

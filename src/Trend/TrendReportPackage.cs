@@ -120,12 +120,12 @@ namespace Reporting.StandardReports.Trend
         private void RefreshProviderRequest()
         {
             MakeProviderRequests();
-            var claimTokens = ReportSessionManager.GetReportSessionValue(ReportInstanceId,
+            var claimChecks = ReportSessionManager.GetReportSessionValue(ReportInstanceId,
                                                     ReportingHelpers.SessionNameClaimChecks) as Dictionary<ClaimCheck, Type>;
 
             // The claim checks are reduced to their request tokens, and the last one is taken as
             // the current request.
-            var requestTokens = claimTokens.ToDictionary(kvp => kvp.Key.RequestToken, kvp => kvp.Value).Keys.ToList();
+            var requestTokens = claimChecks.ToDictionary(kvp => kvp.Key.RequestToken, kvp => kvp.Value).Keys.ToList();
             var requestToken = requestTokens.LastOrDefault();
 
             _reportData = ReportingHelpers.GetProviderEngineResult<ReportData[]>(ReportInstanceId, requestToken);
@@ -143,8 +143,7 @@ namespace Reporting.StandardReports.Trend
             {
                 // These names must match the data set names used in the report definition.
                 case "ReportData":
-                    var tabularData = new TabularReportData(_reportData);
-                    return tabularData.ReportData;
+                    return new TabularReportData(_reportData).ReportData;
                 case "LocalizedStrings":
                     return CommonUtilities.GetReportDefinitionLocalizedStrings();
             }
@@ -169,7 +168,7 @@ namespace Reporting.StandardReports.Trend
             // Counts the distinct sample identifiers across all devices and topics, which gives
             // the number of points on the x axis. For example, three devices that share the same
             // 96 identifiers give 96.
-            var tickInterval = _reportData
+            var labelCount = _reportData
                 .SelectMany(sd => sd.Samples)
                 .SelectMany(kv => kv.Value.Values)
                 .SelectMany(lv => lv.Values)
@@ -180,21 +179,21 @@ namespace Reporting.StandardReports.Trend
             if (reportRuntime.Parameters.Contains(CommonUtilities.XAxisLabelsInterval))
             {
                 // The count is at least 1 so the label interval is never 0.
-                tickInterval = (tickInterval > 0) ? tickInterval : 1;
+                labelCount = (labelCount > 0) ? labelCount : 1;
                 // Aims for about ten axis labels. 96 points give ceil(9.6) = 10, so every tenth
                 // point is labelled; 5 points give 1.
-                reportRuntime.Parameters[CommonUtilities.XAxisLabelsInterval].CurrentValue = Math.Ceiling(tickInterval / (double)10);
+                reportRuntime.Parameters[CommonUtilities.XAxisLabelsInterval].CurrentValue = Math.Ceiling(labelCount / 10.0);
             }
 
             // Above 64 points the markers are set to 0pt. Only the first data point of the first
             // series of the first chart in the first list is changed.
-            if (tickInterval > 64)
+            if (labelCount > 64)
             {
                 // disable markers
-                var tabulars = reportRuntime.ReportDefinition.Report.Body.ReportItems.OfType<List>().ToList();
-                if (tabulars.Count > 0)
+                var lists = reportRuntime.ReportDefinition.Report.Body.ReportItems.OfType<List>().ToList();
+                if (lists.Count > 0)
                 {
-                    var charts = tabulars[0].ReportItems.OfType<Chart>().ToList();
+                    var charts = lists[0].ReportItems.OfType<Chart>().ToList();
                     if (charts.Count > 0)
                     {
                         charts[0].ChartData[0].DataPoints[0].Marker.Size = new Length("0pt");
@@ -208,22 +207,22 @@ namespace Reporting.StandardReports.Trend
         public override void InitializeReportParameters()
         {
             // This cast requires ParameterEntryControl to be a TrendControl.
-            var rvm = (TrendControl)ParameterEntryControl;
+            var trendControl = (TrendControl)ParameterEntryControl;
 
             // Clearing first is needed because Add throws on a key that already exists.
             ReportQueryParameters.Clear();
-            ReportQueryParameters.Add("devices", rvm.DeviceTopicsBlock.SelectedDeviceIds);
-            ReportQueryParameters.Add("topics", rvm.DeviceTopicsBlock.SelectedTopicIds);
-            ReportQueryParameters.Add("daterange", rvm.ViewingPeriodBlock.ViewingPeriodDateRangeFormula);
-            ReportQueryParameters.Add("title", rvm.ReportTitleBlock.ReportTitle);
+            ReportQueryParameters.Add("devices", trendControl.DeviceTopicsBlock.SelectedDeviceIds);
+            ReportQueryParameters.Add("topics", trendControl.DeviceTopicsBlock.SelectedTopicIds);
+            ReportQueryParameters.Add("daterange", trendControl.ViewingPeriodBlock.ViewingPeriodDateRangeFormula);
+            ReportQueryParameters.Add("title", trendControl.ReportTitleBlock.ReportTitle);
 
             // Display names and dates are kept for saving the configuration, while the ids and
             // formula above drive the data request.
-            ReportQueryParameters.Add("TranslatedDeviceNames", rvm.DeviceTopicsBlock.SelectedDeviceNames);
-            ReportQueryParameters.Add("TranslatedTopicNames", rvm.DeviceTopicsBlock.SelectedTopicNames);
-            ReportQueryParameters.Add("ViewingPeriodFormula", rvm.ViewingPeriodBlock.ViewingPeriod);
-            ReportQueryParameters.Add("CustomStartDate", rvm.ViewingPeriodBlock.StartDate);
-            ReportQueryParameters.Add("CustomEndDate", rvm.ViewingPeriodBlock.EndDate);
+            ReportQueryParameters.Add("TranslatedDeviceNames", trendControl.DeviceTopicsBlock.SelectedDeviceNames);
+            ReportQueryParameters.Add("TranslatedTopicNames", trendControl.DeviceTopicsBlock.SelectedTopicNames);
+            ReportQueryParameters.Add("ViewingPeriodFormula", trendControl.ViewingPeriodBlock.ViewingPeriod);
+            ReportQueryParameters.Add("CustomStartDate", trendControl.ViewingPeriodBlock.StartDate);
+            ReportQueryParameters.Add("CustomEndDate", trendControl.ViewingPeriodBlock.EndDate);
         }
 
         public override void ProcessReportConfiguration(string reportConfiguration)
@@ -241,17 +240,17 @@ namespace Reporting.StandardReports.Trend
             // Each missing element gives an empty string, an empty list, or default(DateTime).
             ReportQueryParameters["title"] = (xElementConfiguration.Element(xNamespace + "ReportTitle") == null) ? string.Empty : xElementConfiguration.Element(xNamespace + "ReportTitle").Value;
 
-            var elements = xElementConfiguration.Element(xNamespace + "SelectedDevices");
+            var devicesElement = xElementConfiguration.Element(xNamespace + "SelectedDevices");
             ReportQueryParameters["TranslatedDeviceNames"] =
-                (elements == null)
+                (devicesElement == null)
                     ? new List<string>()
-                    : elements.Elements().Select(x => (x.Value)).ToList();
+                    : devicesElement.Elements().Select(x => x.Value).ToList();
 
-            var xElements = xElementConfiguration.Element(xNamespace + "SelectedTopics");
+            var topicsElement = xElementConfiguration.Element(xNamespace + "SelectedTopics");
             ReportQueryParameters["TranslatedTopicNames"] =
-                (xElements == null)
+                (topicsElement == null)
                     ? new List<string>()
-                    : xElements.Elements().Select(x => (x.Value)).ToList();
+                    : topicsElement.Elements().Select(x => x.Value).ToList();
 
             ReportQueryParameters["ViewingPeriodFormula"] = (xElementConfiguration.Element(xNamespace + "ViewingPeriod") == null) ? string.Empty : xElementConfiguration.Element(xNamespace + "ViewingPeriod").Value;
             // The invariant culture matches the format CreateReportConfiguration writes, so dates
@@ -285,11 +284,11 @@ namespace Reporting.StandardReports.Trend
 
             reportConfigNode.Add(new XElement("ReportTitle", ReportQueryParameters["title"].ToString()));
 
-            var names2 = ReportQueryParameters["TranslatedDeviceNames"] as List<string> ?? new List<string>();
-            reportConfigNode.Add(new XElement("SelectedDevices", names2.ConvertAll(x => new XElement("SelectedDevice", x))));
+            var deviceNames = ReportQueryParameters["TranslatedDeviceNames"] as List<string> ?? new List<string>();
+            reportConfigNode.Add(new XElement("SelectedDevices", deviceNames.ConvertAll(x => new XElement("SelectedDevice", x))));
 
-            var names3 = ReportQueryParameters["TranslatedTopicNames"] as List<string> ?? new List<string>();
-            reportConfigNode.Add(new XElement("SelectedTopics", names3.ConvertAll(x => new XElement("SelectedTopic", x))));
+            var topicNames = ReportQueryParameters["TranslatedTopicNames"] as List<string> ?? new List<string>();
+            reportConfigNode.Add(new XElement("SelectedTopics", topicNames.ConvertAll(x => new XElement("SelectedTopic", x))));
 
             reportConfigNode.Add(new XElement("ViewingPeriod", ReportQueryParameters["ViewingPeriodFormula"].ToString()));
             // These casts throw if the dates were never set by InitializeReportParameters or
