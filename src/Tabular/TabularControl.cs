@@ -71,13 +71,11 @@ namespace Reporting.StandardReports.Tabular
         // Validation
         public override bool Validate(System.Collections.ObjectModel.Collection<string> errors)
         {
-            bool isValid = true;
-
             errors = errors ?? new System.Collections.ObjectModel.Collection<string>();
 
             // Non-short-circuit & runs all three validators, so every message is collected even
             // after one fails.
-            return (isValid & ViewingPeriodBlock.Validate(errors)
+            return (ViewingPeriodBlock.Validate(errors)
                             & DeviceTopicsBlock.Validate(errors)
                             & ReportTitleBlock.Validate(errors));
         }

@@ -103,8 +103,7 @@ namespace Reporting.StandardReports.Tabular
                 case "ReportData":
                     // Builds a fresh tabular view of the cached provider results on every request
                     // for this data set.
-                    TabularReportData data = new TabularReportData(_reportData);
-                    return data.ReportData;
+                    return new TabularReportData(_reportData).ReportData;
                 case "LocalizedStrings":
                     return CommonUtilities.GetReportDefinitionLocalizedStrings();
                 default:
@@ -140,7 +139,7 @@ namespace Reporting.StandardReports.Tabular
 
                 // Aims at about ten labels on the axis: 25 labels give an interval of ceil(2.5) =
                 // 3, and 10 or fewer give 1.
-                reportRuntime.Parameters[CommonUtilities.XAxisLabelsInterval].CurrentValue = Math.Ceiling(labelCount / (double)10);
+                reportRuntime.Parameters[CommonUtilities.XAxisLabelsInterval].CurrentValue = Math.Ceiling(labelCount / 10.0);
             }
 
             // Uses the count before the clamp. Past 64 points the markers are hidden, and only the
@@ -169,7 +168,7 @@ namespace Reporting.StandardReports.Tabular
         /// </summary>
         public override void InitializeReportParameters()
         {
-            var singleDeviceControl = (TabularControl)this.ParameterEntryControl;
+            var tabularControl = (TabularControl)this.ParameterEntryControl;
 
             // Clearing first means only the keys added below remain, so later steps can index them
             // without missing or stale entries.
@@ -177,15 +176,15 @@ namespace Reporting.StandardReports.Tabular
 
             // The id lists feed MakeProviderRequests; the translated name lists are what gets
             // saved in the configuration.
-            this.ReportQueryParameters.Add("devices", singleDeviceControl.DeviceTopicsBlock.SelectedDeviceIds);
-            this.ReportQueryParameters.Add("topics", singleDeviceControl.DeviceTopicsBlock.SelectedTopicIds);
-            this.ReportQueryParameters.Add("daterange", singleDeviceControl.ViewingPeriodBlock.ViewingPeriodDateRangeFormula);
-            this.ReportQueryParameters.Add("title", singleDeviceControl.ReportTitleBlock.ReportTitle);
-            this.ReportQueryParameters.Add("TranslatedDeviceNames", singleDeviceControl.DeviceTopicsBlock.SelectedDeviceNames);
-            this.ReportQueryParameters.Add("TranslatedTopicNames", singleDeviceControl.DeviceTopicsBlock.SelectedTopicNames);            
-            this.ReportQueryParameters.Add("ViewingPeriodFormula", singleDeviceControl.ViewingPeriodBlock.ViewingPeriod);
-            this.ReportQueryParameters.Add("CustomStartDate", singleDeviceControl.ViewingPeriodBlock.StartDate);
-            this.ReportQueryParameters.Add("CustomEndDate", singleDeviceControl.ViewingPeriodBlock.EndDate);            
+            this.ReportQueryParameters.Add("devices", tabularControl.DeviceTopicsBlock.SelectedDeviceIds);
+            this.ReportQueryParameters.Add("topics", tabularControl.DeviceTopicsBlock.SelectedTopicIds);
+            this.ReportQueryParameters.Add("daterange", tabularControl.ViewingPeriodBlock.ViewingPeriodDateRangeFormula);
+            this.ReportQueryParameters.Add("title", tabularControl.ReportTitleBlock.ReportTitle);
+            this.ReportQueryParameters.Add("TranslatedDeviceNames", tabularControl.DeviceTopicsBlock.SelectedDeviceNames);
+            this.ReportQueryParameters.Add("TranslatedTopicNames", tabularControl.DeviceTopicsBlock.SelectedTopicNames);            
+            this.ReportQueryParameters.Add("ViewingPeriodFormula", tabularControl.ViewingPeriodBlock.ViewingPeriod);
+            this.ReportQueryParameters.Add("CustomStartDate", tabularControl.ViewingPeriodBlock.StartDate);
+            this.ReportQueryParameters.Add("CustomEndDate", tabularControl.ViewingPeriodBlock.EndDate);            
         }
 
         /// <summary>
@@ -219,23 +218,23 @@ namespace Reporting.StandardReports.Tabular
             this.ReportQueryParameters["CustomStartDate"] = configDoc.Element(ns + "CustomStartDate") != null ? DateTime.Parse(configDoc.Element(ns + "CustomStartDate").Value, CultureInfo.InvariantCulture) : new DateTime();            
             this.ReportQueryParameters["CustomEndDate"] = configDoc.Element(ns + "CustomEndDate") != null ? DateTime.Parse(configDoc.Element(ns + "CustomEndDate").Value, CultureInfo.InvariantCulture) : new DateTime();
 
-            var singleDeviceControl = this.ParameterEntryControl as TabularControl;
+            var tabularControl = this.ParameterEntryControl as TabularControl;
             // With no usable control, the parameters are still restored but the UI is left as it
             // is.
-            if (singleDeviceControl == null)
+            if (tabularControl == null)
             {
                 return;
             }
 
-            singleDeviceControl.ReportTitleBlock.ReportTitle = this.ReportQueryParameters["title"].ToString();
-            singleDeviceControl.DeviceTopicsBlock.SelectedDeviceNames = this.ReportQueryParameters["TranslatedDeviceNames"] as List<string>;
-            singleDeviceControl.DeviceTopicsBlock.SelectedTopicNames = this.ReportQueryParameters["TranslatedTopicNames"] as List<string>;
-            singleDeviceControl.ViewingPeriodBlock.ViewingPeriod = this.ReportQueryParameters["ViewingPeriodFormula"].ToString();
-            singleDeviceControl.ViewingPeriodBlock.StartDate = (DateTime)this.ReportQueryParameters["CustomStartDate"];
-            singleDeviceControl.ViewingPeriodBlock.EndDate = (DateTime)this.ReportQueryParameters["CustomEndDate"];            
+            tabularControl.ReportTitleBlock.ReportTitle = this.ReportQueryParameters["title"].ToString();
+            tabularControl.DeviceTopicsBlock.SelectedDeviceNames = this.ReportQueryParameters["TranslatedDeviceNames"] as List<string>;
+            tabularControl.DeviceTopicsBlock.SelectedTopicNames = this.ReportQueryParameters["TranslatedTopicNames"] as List<string>;
+            tabularControl.ViewingPeriodBlock.ViewingPeriod = this.ReportQueryParameters["ViewingPeriodFormula"].ToString();
+            tabularControl.ViewingPeriodBlock.StartDate = (DateTime)this.ReportQueryParameters["CustomStartDate"];
+            tabularControl.ViewingPeriodBlock.EndDate = (DateTime)this.ReportQueryParameters["CustomEndDate"];            
             // The aggregation is always reset to by-interval, since the configuration does not
             // store it.
-            singleDeviceControl.ViewingPeriodBlock.Aggregation = "ByInterval";
+            tabularControl.ViewingPeriodBlock.Aggregation = "ByInterval";
         }
 
         /// <summary>
