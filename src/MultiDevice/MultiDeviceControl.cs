@@ -69,18 +69,15 @@ namespace Reporting.StandardReports.MultiDevice
 
         public override bool Validate(Collection<string> errors)
         {
-            var retVal = true;
             // A null errors collection is swapped for a local one, so those messages are lost to
             // the caller.
             errors = errors ?? new Collection<string>();
 
             // Non-short-circuit & runs every block's Validate, so all errors are gathered at once
             // instead of stopping at the first failure.
-            retVal &= this.ViewingPeriodBlock.Validate(errors)
+            return this.ViewingPeriodBlock.Validate(errors)
                 & this.DeviceTopicsBlock.Validate(errors)
                 & this.ReportTitleBlock.Validate(errors);
-
-            return retVal;
         }
     }
 }

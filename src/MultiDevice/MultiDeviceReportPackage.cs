@@ -189,22 +189,22 @@ namespace Reporting.StandardReports.MultiDevice
             ReportQueryParameters["TranslatedAggregation"] = config.Element(ns + "Aggregation") == null ? string.Empty : config.Element(ns + "Aggregation").Value;
 
             // Without the expected control, only the dictionary is restored.
-            var deviceTopicControl = ParameterEntryControl as MultiDeviceControl;
+            var multiDeviceControl = ParameterEntryControl as MultiDeviceControl;
 
-            if (deviceTopicControl == null)
+            if (multiDeviceControl == null)
             {
                 return;
             }
 
-            deviceTopicControl.ReportTitleBlock.ReportTitle = ReportQueryParameters["title"].ToString();
-            deviceTopicControl.DeviceTopicsBlock.SelectedDeviceNames = ReportQueryParameters["TranslatedDeviceNames"] as List<string>;
-            deviceTopicControl.DeviceTopicsBlock.SelectedTopicNames = ReportQueryParameters["TranslatedTopicNames"] as List<string>;
-            deviceTopicControl.ViewingPeriodBlock.ViewingPeriod = ReportQueryParameters["ViewingPeriodFormula"].ToString();
-            deviceTopicControl.ViewingPeriodBlock.StartDate = (DateTime)ReportQueryParameters["CustomStartDate"];
-            deviceTopicControl.ViewingPeriodBlock.EndDate = (DateTime)ReportQueryParameters["CustomEndDate"];
+            multiDeviceControl.ReportTitleBlock.ReportTitle = ReportQueryParameters["title"].ToString();
+            multiDeviceControl.DeviceTopicsBlock.SelectedDeviceNames = ReportQueryParameters["TranslatedDeviceNames"] as List<string>;
+            multiDeviceControl.DeviceTopicsBlock.SelectedTopicNames = ReportQueryParameters["TranslatedTopicNames"] as List<string>;
+            multiDeviceControl.ViewingPeriodBlock.ViewingPeriod = ReportQueryParameters["ViewingPeriodFormula"].ToString();
+            multiDeviceControl.ViewingPeriodBlock.StartDate = (DateTime)ReportQueryParameters["CustomStartDate"];
+            multiDeviceControl.ViewingPeriodBlock.EndDate = (DateTime)ReportQueryParameters["CustomEndDate"];
             // The saved text is the one shown, so the item showing it gives the untranslated key.
-            var aggregationItem = deviceTopicControl.ViewingPeriodBlock.AggregationsDropDownList.Items.FindByText(ReportQueryParameters["TranslatedAggregation"].ToString());
-            deviceTopicControl.ViewingPeriodBlock.Aggregation = aggregationItem == null ? ReportQueryParameters["TranslatedAggregation"].ToString() : aggregationItem.Value;
+            var aggregationItem = multiDeviceControl.ViewingPeriodBlock.AggregationsDropDownList.Items.FindByText(ReportQueryParameters["TranslatedAggregation"].ToString());
+            multiDeviceControl.ViewingPeriodBlock.Aggregation = aggregationItem == null ? ReportQueryParameters["TranslatedAggregation"].ToString() : aggregationItem.Value;
         }
 
         /// <summary>
@@ -298,8 +298,8 @@ namespace Reporting.StandardReports.MultiDevice
             }
 
             // Get the last key and extract the data out of the cache for the processing in the object store
-            var providerMetaDataRequestKey = providerRequestTokens.Keys.ToList().LastOrDefault();
-            this._reportData = ReportingHelpers.GetProviderEngineResult<ReportData[]>(this.ReportInstanceId, providerMetaDataRequestKey);
+            var requestToken = providerRequestTokens.Keys.ToList().LastOrDefault();
+            this._reportData = ReportingHelpers.GetProviderEngineResult<ReportData[]>(this.ReportInstanceId, requestToken);
 
             if (this._reportData == null)
             {
@@ -319,9 +319,9 @@ namespace Reporting.StandardReports.MultiDevice
             // Get the last key and extract the data out of the cache for the processing in the object store
             Dictionary<string, Type> providerRequestTokens = (ReportSessionManager.GetReportSessionValue(this.ReportInstanceId, ReportingHelpers.SessionNameClaimChecks) as Dictionary<ClaimCheck, Type>).ToDictionary(kvp => kvp.Key.RequestToken, kvp => kvp.Value);
 
-            var providerMetaDataRequestKey = providerRequestTokens.Keys.ToList().LastOrDefault();
+            var requestToken = providerRequestTokens.Keys.ToList().LastOrDefault();
             // This is not retried again, so _reportData can still be null after a refresh.
-            this._reportData = ReportingHelpers.GetProviderEngineResult<ReportData[]>(this.ReportInstanceId, providerMetaDataRequestKey);
+            this._reportData = ReportingHelpers.GetProviderEngineResult<ReportData[]>(this.ReportInstanceId, requestToken);
         }
     }
 }

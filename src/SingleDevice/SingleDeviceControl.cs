@@ -96,14 +96,13 @@ namespace Reporting.StandardReports.SingleDevice
         /// <returns>Whether Single Device report can do in-memory validation</returns>
         public override bool Validate(System.Collections.ObjectModel.Collection<string> errors)
         {
-            bool result = true;
             // A null collection is replaced so the child validators can always add to it, but
             // those messages do not reach the caller.
             errors = errors ?? new System.Collections.ObjectModel.Collection<string>();
 
             // Non-short-circuit & runs all three validators, so every error is collected even
             // after the first one fails.
-            return result & this.ViewingPeriodBlock.Validate(errors) & this.DeviceTopicsBlock.Validate(errors) & this.ReportTitleBlock.Validate(errors);                
+            return this.ViewingPeriodBlock.Validate(errors) & this.DeviceTopicsBlock.Validate(errors) & this.ReportTitleBlock.Validate(errors);                
         }
         #endregion
     }

@@ -101,8 +101,7 @@ namespace Reporting.StandardReports.SingleDevice
                     ReportQueryParameters["title"].ToString() : this.ReportDisplayTitle;
 
             // A fresh id on every render, so two runs never share a report id.
-            var guid = Guid.NewGuid().ToString();
-            reportRuntime.Parameters[CommonUtilities.ReportIdParameter].CurrentValue = guid;
+            reportRuntime.Parameters[CommonUtilities.ReportIdParameter].CurrentValue = Guid.NewGuid().ToString();
             reportRuntime.Parameters[CommonUtilities.PeriodGroupingReportParameter].CurrentValue = ReportQueryParameters["TranslatedAggregation"].ToString();
 
             var granularity = 1;
@@ -129,13 +128,13 @@ namespace Reporting.StandardReports.SingleDevice
                 // Only the first List in the body and the first Chart inside it are changed, and
                 // only the first data point style; if the layout has neither, the markers stay as
                 // they are.
-                var list = ((ReportComponentContainer)reportRuntime.ReportDefinition.Report.Body).ReportItems.OfType<List>().ToList();
-                if (list.Count > 0)
+                var lists = reportRuntime.ReportDefinition.Report.Body.ReportItems.OfType<List>().ToList();
+                if (lists.Count > 0)
                 {
-                    var chart = list[0].ReportItems.OfType<Chart>().ToList();
-                    if (chart.Count > 0)
+                    var charts = lists[0].ReportItems.OfType<Chart>().ToList();
+                    if (charts.Count > 0)
                     {
-                        chart[0].ChartData[0].DataPoints[0].Marker.Size = new Length("0pt");
+                        charts[0].ChartData[0].DataPoints[0].Marker.Size = new Length("0pt");
                     }
                 }
             }
@@ -198,24 +197,24 @@ namespace Reporting.StandardReports.SingleDevice
             // Restores the translated text; the control's Aggregation gets the key of the item
             // showing it, which InitializeReportParameters later reads back as the raw grouping.
             ReportQueryParameters["TranslatedAggregation"] = reportConfigurationElement.Element(ns + "Aggregation") == null ? string.Empty : reportConfigurationElement.Element(ns + "Aggregation").Value;
-            var reportTemplateControl = this.ParameterEntryControl as SingleDeviceControl;
-            if (reportTemplateControl == null)
+            var singleDeviceControl = this.ParameterEntryControl as SingleDeviceControl;
+            if (singleDeviceControl == null)
             {
                 return;
             }
 
             // The casts below need every key set above, so the control is only filled once all of
             // them exist.
-            reportTemplateControl.ReportTitleBlock.ReportTitle = ReportQueryParameters["title"].ToString();
-            reportTemplateControl.DeviceTopicsBlock.SelectedDeviceNames = ReportQueryParameters["TranslatedDeviceNames"] as List<string>;
-            reportTemplateControl.DeviceTopicsBlock.SelectedTopicNames = ReportQueryParameters["TranslatedTopicNames"] as List<string>;
+            singleDeviceControl.ReportTitleBlock.ReportTitle = ReportQueryParameters["title"].ToString();
+            singleDeviceControl.DeviceTopicsBlock.SelectedDeviceNames = ReportQueryParameters["TranslatedDeviceNames"] as List<string>;
+            singleDeviceControl.DeviceTopicsBlock.SelectedTopicNames = ReportQueryParameters["TranslatedTopicNames"] as List<string>;
 
-            reportTemplateControl.ViewingPeriodBlock.ViewingPeriod = ReportQueryParameters["ViewingPeriodFormula"].ToString();
-            reportTemplateControl.ViewingPeriodBlock.StartDate = (DateTime)ReportQueryParameters["CustomStartDate"];
-            reportTemplateControl.ViewingPeriodBlock.EndDate = (DateTime)ReportQueryParameters["CustomEndDate"];
+            singleDeviceControl.ViewingPeriodBlock.ViewingPeriod = ReportQueryParameters["ViewingPeriodFormula"].ToString();
+            singleDeviceControl.ViewingPeriodBlock.StartDate = (DateTime)ReportQueryParameters["CustomStartDate"];
+            singleDeviceControl.ViewingPeriodBlock.EndDate = (DateTime)ReportQueryParameters["CustomEndDate"];
             // The saved text is the one shown, so the item showing it gives the untranslated key.
-            var aggregationItem = reportTemplateControl.ViewingPeriodBlock.AggregationsDropDownList.Items.FindByText(ReportQueryParameters["TranslatedAggregation"].ToString());
-            reportTemplateControl.ViewingPeriodBlock.Aggregation = aggregationItem == null ? ReportQueryParameters["TranslatedAggregation"].ToString() : aggregationItem.Value;
+            var aggregationItem = singleDeviceControl.ViewingPeriodBlock.AggregationsDropDownList.Items.FindByText(ReportQueryParameters["TranslatedAggregation"].ToString());
+            singleDeviceControl.ViewingPeriodBlock.Aggregation = aggregationItem == null ? ReportQueryParameters["TranslatedAggregation"].ToString() : aggregationItem.Value;
         }
 
         public override string CreateReportConfiguration()
